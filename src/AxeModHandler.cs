@@ -88,9 +88,9 @@ namespace ClimbingAxesMod
                 float wear = 1f - Mathf.Clamp01(durability / 30f);
                 Color tint = Color.Lerp(Color.white, Color.black, wear);
 
-                ApplyTintToHierarchy(handItem.gameObject, tint);
                 SwapHandItemMeshIfNeeded(handItem);
                 SwapHandItemWeaponSpriteIfNeeded(handItem);
+                ApplyTintToHierarchy(handItem.gameObject, tint);
 
                 var melee = handItem as HandItem_Melee;
                 // The stuck axe left in the wall is darkened too, but only while its handhold

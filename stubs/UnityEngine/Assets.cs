@@ -251,7 +251,7 @@ namespace UnityEngine
         {
             try
             {
-                var bundle = new AssetBundle { name = Path.GetFileName(path) };
+                var bundle = new AssetBundle();
                 foreach (string line in File.ReadAllLines(path).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
                 {
                     string[] p = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

@@ -2,7 +2,6 @@
 // transforms and a frame loop, with only the members the mod and the game stand-in call.
 // No rendering, no physics simulation, no scenes. EngineLoop is the host's side of it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -48,8 +47,7 @@ namespace UnityEngine
             return clone;
         }
 
-        // Copies the object, its children and its components' fields; lists and arrays are copied,
-        // other references are shared.
+        // Copies the object, its children and its components' fields.
         private static GameObject Copy(GameObject source, Transform parent)
         {
             var go = new GameObject(source.name) { layer = source.layer, tag = source.tag, hideFlags = source.hideFlags, activeSelf = source.activeSelf };
@@ -61,10 +59,7 @@ namespace UnityEngine
                 var copy = (Component)Activator.CreateInstance(c.GetType());
                 for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        object v = f.GetValue(c);
-                        f.SetValue(copy, v is Array a ? a.Clone() : v is IList && v.GetType().IsGenericType ? Activator.CreateInstance(v.GetType(), v) : v);
-                    }
+                        f.SetValue(copy, f.GetValue(c));
                 go.Attach(copy);
             }
             foreach (Transform child in source.transform.children.ToArray()) Copy(child.gameObject, go.transform);

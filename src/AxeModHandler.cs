@@ -701,16 +701,18 @@ namespace ClimbingAxesMod
 
                 // Every MeshFilter under the hand item is given the axe mesh, not just the main
                 // one.
-                if (mf.sharedMesh != _cachedAxeMesh)
+                bool restored = mf.sharedMesh != _cachedAxeMesh;
+                if (restored)
                     mf.sharedMesh = _cachedAxeMesh;
 
                 var mr = mf.GetComponent<MeshRenderer>();
                 if (mr == null) continue;
 
-                if (_cachedAxeMaterials != null && _cachedAxeMaterials.Length > 0)
+                if (restored && _cachedAxeMaterials != null && _cachedAxeMaterials.Length > 0)
                 {
                     // All hand items share the same cached materials, so the texture set below
-                    // applies to all of them.
+                    // applies to all of them. They go back only with the mesh, so the tinted
+                    // copies made from them are kept rather than made anew each frame.
                     mr.sharedMaterials = _cachedAxeMaterials;
                 }
 

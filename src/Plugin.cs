@@ -210,9 +210,9 @@ namespace ClimbingAxesMod
 
             // A collider is added only if none exists, sized to the merged renderer bounds, or a
             // fixed 0.6 by 0.3 by 0.3 box when there are no renderers.
-            if (go.GetComponentInChildren<Collider>() == null)
+            if (go.GetComponentInChildren<Collider>(true) == null)
             {
-                Renderer[] renderers = go.GetComponentsInChildren<Renderer>();
+                Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
                 if (renderers.Length > 0)
                 {
                     Bounds bounds = renderers[0].bounds;
@@ -588,7 +588,7 @@ namespace ClimbingAxesMod
                         Plugin.ApplyGameShader(stuckVisual);
 
                         Transform parent = WorldLoader.GetCurrentLevelParentRoot();
-                        if (parent != null) stuckVisual.transform.SetParent(parent, false);
+                        stuckVisual.transform.SetParent(parent, false);
                         // Pushed 0.05 units out along the normal so the mesh does not sink into
                         // the surface.
                         stuckVisual.transform.position = hit.point + hit.normal * 0.05f;
@@ -616,7 +616,7 @@ namespace ClimbingAxesMod
                         stuckVisual.AddComponent<UT_SoftParent>().Initialize(hit.collider.transform);
                         stuckVisual.SetActive(true);
                         // Destroying the holder is safe since the visual was re-parented to the
-                        // level root or, if none, kept under the holder only until this point.
+                        // level root or, if none, to the scene root.
                         UnityEngine.Object.Destroy(holder);
                     }
                 }

@@ -175,6 +175,10 @@ namespace ClimbingAxesMod.Tests
             var tinted = axe.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.materials).Where(m => m.HasProperty(color)).ToList();
             Assert.Equal(3, tinted.Count);
             Assert.All(tinted, m => Assert.Equal(new Color(0.5f, 0.5f, 0.5f), m.GetColor(color)));
+            // Later frames keep tinting the same copies rather than making new ones each frame.
+            Material meshMaterial = axe.gameObject.GetComponentInChildren<MeshRenderer>(true).materials[0];
+            World.Frames(0.05f);
+            Assert.Same(meshMaterial, axe.gameObject.GetComponentInChildren<MeshRenderer>(true).materials[0]);
         }
 
         [Fact]

@@ -80,12 +80,12 @@ namespace ClimbingAxesMod
                 if ((object)hand == null) continue;
 
                 HandItem handItem = hand.GetHandItem();
-                if (handItem?.item?.itemTag != "climbingaxe") continue;
+                if (handItem?.item?.itemTag != Plugin.ItemTag) continue;
 
                 int durability = Plugin.GetDurability(handItem.item);
                 // Wear is 0 at durability 30 or more and 1 at 0 or below; for example durability
                 // 15 gives wear 0.5, a mid-grey tint.
-                float wear = 1f - Mathf.Clamp01(durability / 30f);
+                float wear = 1f - Mathf.Clamp01(durability / (float)Plugin.StartingDurability);
                 Color tint = Color.Lerp(Color.white, Color.black, wear);
 
                 SwapHandItemMeshIfNeeded(handItem);
@@ -484,9 +484,9 @@ namespace ClimbingAxesMod
                 if (heldAxes != null && heldAxes.Contains(axe)) continue;
                 // The use time is reset after each gain, so an idle axe at 20 reaches 30 after
                 // about ten minutes.
-                if (Time.time - _lastUseTime[axe] < 60f) continue;
+                if (Time.time - _lastUseTime[axe] < Plugin.RegenIntervalSeconds) continue;
                 int current = Plugin.GetDurability(axe);
-                if (current >= 30) continue;
+                if (current >= Plugin.StartingDurability) continue;
                 Plugin.SetDurability(axe, current + 1);
                 _lastUseTime[axe] = Time.time;
             }
@@ -787,7 +787,7 @@ namespace ClimbingAxesMod
             int existingAxes = 0;
             foreach (var bagItem in inventory.bagItems)
             {
-                if (bagItem != null && bagItem.itemTag == "climbingaxe") existingAxes++;
+                if (bagItem != null && bagItem.itemTag == Plugin.ItemTag) existingAxes++;
             }
 
             // Only axes already in the bag count; with two or more, nothing is added.

@@ -44,8 +44,6 @@ namespace ClimbingAxesMod
         private float _nextDebugLogAt;
         private float _startingItemsAddAt = -1f;
 
-        public AxeModHandler() { }
-
         // Hook onPreCull while enabled and unhook when disabled so no stale
         // delegates stay attached.
         private void OnEnable()
@@ -417,9 +415,8 @@ namespace ClimbingAxesMod
 
                 if (hand.handhold != null)
                 {
-                    var holder = hand.holdTarget != null ? hand.holdTarget : null;
-                    Vector3 holdWorld = holder != null
-                        ? holder.TransformPoint(hand.holdPosition)
+                    Vector3 holdWorld = hand.holdTarget != null
+                        ? hand.holdTarget.TransformPoint(hand.holdPosition)
                         : Vector3.zero;
                     Vector3 delta = holdWorld - playerPos;
 
@@ -654,7 +651,7 @@ namespace ClimbingAxesMod
 
         // Swap the mesh and materials of the held item for the axe prefab's,
         // and re-apply the axe texture.
-        private static UnityEngine.Mesh _cachedAxeMesh;
+        private static Mesh _cachedAxeMesh;
         private static Material[] _cachedAxeMaterials;
 
         private static void SwapHandItemMeshIfNeeded(HandItem hi)

@@ -4,7 +4,6 @@ using System.IO;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using ClimbingAxesMod;
 
 namespace ClimbingAxesMod
 {
@@ -571,7 +570,7 @@ namespace ClimbingAxesMod
                         foreach (CL_Prop cp in stuckVisual.GetComponentsInChildren<CL_Prop>(true)) UnityEngine.Object.DestroyImmediate(cp);
                         foreach (CL_Handhold ch in stuckVisual.GetComponentsInChildren<CL_Handhold>(true)) UnityEngine.Object.DestroyImmediate(ch);
                         // Strip the "Scan_Target" children from the clone.
-                        var toRemove = new System.Collections.Generic.List<Transform>();
+                        var toRemove = new List<Transform>();
                         foreach (Transform t in stuckVisual.GetComponentsInChildren<Transform>(true))
                         {
                             if (t == null || t.gameObject == null) continue;

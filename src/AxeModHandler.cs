@@ -61,12 +61,12 @@ namespace ClimbingAxesMod
             // Only the main camera triggers the refresh, so extra cameras don't repeat the
             // per-renderer work several times a frame.
             if (cam != Camera.main) return;
-            UpdateTintAndSlide();
+            UpdateHeldAxeVisuals();
         }
 
         // Darken held axes by wear and re-apply our mesh, materials and sprite
         // each frame, since equipping can restore the stock visuals.
-        private void UpdateTintAndSlide()
+        private void UpdateHeldAxeVisuals()
         {
             ENT_Player player = ENT_Player.playerObject;
             if (player == null || player.hands == null) return;

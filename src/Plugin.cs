@@ -596,21 +596,21 @@ namespace ClimbingAxesMod
                         Camera cam = Camera.main;
                         // Falls back to the reverse surface normal when there is no main camera or
                         // the camera sits on the hit point.
-                        Vector3 stuckSurfaceNormal = cam != null
+                        Vector3 stuckLookDirection = cam != null
                             ? (hit.point - cam.transform.position).normalized
                             : -hit.normal;
-                        if (stuckSurfaceNormal.sqrMagnitude < 0.001f)
-                            stuckSurfaceNormal = -hit.normal;
+                        if (stuckLookDirection.sqrMagnitude < 0.001f)
+                            stuckLookDirection = -hit.normal;
                         // Straight up or down views give a zero cross product; world right is used
                         // then so the tilt axis is never degenerate.
-                        Vector3 stuckRight = Vector3.Cross(stuckSurfaceNormal, Vector3.up).normalized;
+                        Vector3 stuckRight = Vector3.Cross(stuckLookDirection, Vector3.up).normalized;
                         if (stuckRight.sqrMagnitude < 0.001f) stuckRight = Vector3.right;
-                        Quaternion stuckBaseCam = Quaternion.LookRotation(stuckSurfaceNormal)
+                        Quaternion stuckBaseCam = Quaternion.LookRotation(stuckLookDirection)
                             * Quaternion.Euler(Plugin.LodgedAxeEulerOffset);
-                        Quaternion stuckNormalTilt = Quaternion.AngleAxis(Plugin.LodgedAxeHandleTiltDegrees, stuckRight);
-                        // Example: the base camera-facing pose from the fixed offset is then
-                        // tilted 15 degrees about the right axis to angle the handle.
-                        stuckVisual.transform.rotation = stuckNormalTilt * stuckBaseCam;
+                        Quaternion stuckHandleTilt = Quaternion.AngleAxis(Plugin.LodgedAxeHandleTiltDegrees, stuckRight);
+                        // The base camera-facing pose from the fixed offset is then tilted 15
+                        // degrees about the right axis to angle the handle.
+                        stuckVisual.transform.rotation = stuckHandleTilt * stuckBaseCam;
                         // Keep the visual following the hit collider.
                         stuckVisual.AddComponent<UT_SoftParent>().Initialize(hit.collider.transform);
                         stuckVisual.SetActive(true);
